@@ -117,7 +117,7 @@ namespace Evvevan.WaveLab
             (harmony = new Harmony(Id)).PatchAll();
             Logger.LogInfo("WaveLab 0.1.3: standalone, no auto-start; Tab inventory for settings. Config: " + Config.ConfigFilePath);
         }
-        private void OnDestroy() { if (net?.IsServer() == true) ClearMobs(); CloseUi(); harmony?.UnpatchSelf(); Instance = null; }
+        private void OnDestroy() { if (net?.IsServer() == true) ClearMobs(); CloseUi(); harmony?.UnpatchAll(Id); Instance = null; }
         /// <summary>
         /// Runs every frame. The server binds peers, reloads the config once a second, ticks the
         /// session and broadcasts state once a second. A client polls with "sync" every two
