@@ -40,7 +40,7 @@ Stopwatch clock = Stopwatch.StartNew(); double last = 0, waitUntil = 0;
 while (true)
 {
     double now = clock.Elapsed.TotalSeconds; Engine.Step((float)(now - last)); last = now;
-    while (now >= waitUntil && lines.TryDequeue(out string line))
+    if (now >= waitUntil && lines.TryDequeue(out string line))
     {
         string[] words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) continue;
@@ -66,12 +66,12 @@ bool Run(string[] words)
             if (button == null) Console.WriteLine("> нет кнопки «" + rest + "»"); else if (!button.interactable) Console.WriteLine("> кнопка недоступна"); else button.onClick.Invoke();
             break;
         case "type":
-            InputField field = inputs[int.Parse(words[1]) - 1];
+            Scan(); InputField field = inputs[int.Parse(words[1]) - 1];
             if (!field.interactable || !field.gameObject.activeInHierarchy) Console.WriteLine("> поле заблокировано");
             else { field.text = words.Length > 2 ? words[2] : ""; field.onEndEdit.Invoke(field.text); }
             break;
         case "slide":
-            Slider slider = sliders[int.Parse(words[1]) - 1];
+            Scan(); Slider slider = sliders[int.Parse(words[1]) - 1];
             if (!slider.interactable || !slider.gameObject.activeInHierarchy) Console.WriteLine("> ползунок заблокирован"); else slider.value = Number(words[2]);
             break;
         case "clip":
@@ -112,11 +112,9 @@ string Caption(Button button) => button.GetComponentsInChildren<TMP_Text>(true).
 Character[] Mobs() => UnityEngine.Object.FindObjectsOfType<Character>().Where(c => !(c is Player) && !c.IsDead() && c.GetComponent<ZNetView>().GetZDO().GetBool("wl_lab")).ToArray();
 
 // Prints the shown GUI in order: texts, [buttons], numbered inputs and sliders with their values.
-void Show()
-{
-    inputs.Clear(); sliders.Clear(); List<string> shown = new List<string>(); Walk(gui.transform, shown);
-    Console.WriteLine(shown.Count == 0 ? "> панель закрыта" : string.Join("\n", shown));
-}
+void Show() { List<string> shown = Scan(); Console.WriteLine(shown.Count == 0 ? "> панель закрыта" : string.Join("\n", shown)); }
+
+List<string> Scan() { inputs.Clear(); sliders.Clear(); List<string> shown = new List<string>(); Walk(gui.transform, shown); return shown; }
 
 void Walk(Transform node, List<string> shown)
 {
