@@ -22,13 +22,13 @@ public sealed class World : IDisposable
     public readonly StringWriter Log = new StringWriter();
     public readonly GameObject Gui;
     public string Cfg => Path.Combine(Folder, "BepInEx", "config", "local.evvevan.wavelab.cfg");
-    public World(string cfg = null, bool dedicated = false, int port = 0, Action before = null)
+    public World(string cfg = null, bool dedicated = false, int port = 0, Action before = null, string clientId = null)
     {
         Engine.Clear(); Chainloader.PluginInfos.Clear(); Chainloader.ManagerObject = null; GUIUtility.systemCopyBuffer = "";
         Directory.SetCurrentDirectory(Folder); Console.SetOut(Log);
         if (cfg != null) { Directory.CreateDirectory(Path.GetDirectoryName(Cfg)); File.WriteAllText(Cfg, cfg); }
         Chainloader.Load(typeof(Plugin)); Gui = WorldData.Create(); if (!dedicated) WorldData.SpawnPlayer(0, 0);
-        before?.Invoke(); ZNet.SetServer(dedicated, port); new GameObject("ZNet", typeof(ZNet)); Step(.1f);
+        before?.Invoke(); if (clientId != null) ZNet.SetServerHost("127.0.0.1", port, clientId); else ZNet.SetServer(dedicated, port); new GameObject("ZNet", typeof(ZNet)); Step(.1f);
     }
     public void Step(float seconds) { for (int i = 0; i < Math.Round(seconds / .05f); i++) Engine.Step(.05f); }
     public void Open() { InventoryGui.instance.Show(); Step(.1f); }
