@@ -15,13 +15,11 @@ namespace UnityEngine
         public string name;
         internal bool destroyed;
         public override string ToString() => name;
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T clone = Instantiate(original, (Transform)null);
-            Transform t = clone is GameObject go ? go.transform : ((Component)(Object)clone).transform; t.position = position; t.rotation = rotation; return clone;
-        }
-        /// <summary>Clones the object, or the component with its whole object and children, under parent; the clone is active and wakes.</summary>
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, t => { t.position = position; t.rotation = rotation; });
+        /// <summary>Clones the object, or the component with its whole object and children, under parent.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
+        /// <summary>The clone is placed, then made active, and so wakes.</summary>
+        private static T Clone<T>(T original, Transform parent, Action<Transform> place) where T : Object
         {
             GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
@@ -30,7 +28,7 @@ namespace UnityEngine
                 for (Type t = c.GetType(); t != typeof(Object); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (f.GetValue(c) is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(c, mapped);
-            clone.SetActive(true);
+            place?.Invoke(clone.transform); clone.SetActive(true);
             return (T)map[original];
         }
         private static GameObject Copy(GameObject source, Transform parent, Dictionary<Object, Object> map)
