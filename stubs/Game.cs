@@ -200,7 +200,6 @@ public class BaseAI : MonoBehaviour
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
     public bool HuntPlayer() => m_huntPlayer;
     public bool IsAlerted() => m_alerted;
-    public ZDOID GetTargetInfo() => m_targetInfo;
     private void SetAlerted(bool alert) => m_alerted = alert;
     private void SetTargetInfo(ZDOID id) => m_targetInfo = id;
 }

@@ -66,7 +66,7 @@ namespace UnityEngine
         /// <summary>Advances time by dt; sends Start, Update and LateUpdate; then destroys what was marked.</summary>
         public static void Step(float dt)
         {
-            Time.deltaTime = dt; Time.realtimeSinceStartupAsDouble += dt; Time.time += dt;
+            Time.deltaTime = dt; Time.realtimeSinceStartupAsDouble += dt;
             MonoBehaviour[] live = behaviours.ToArray();
             foreach (MonoBehaviour b in live) if (b.Running) { if (!b.started) { b.started = true; Send(b, "Start"); } if (b.Running) Send(b, "Update"); }
             foreach (MonoBehaviour b in live) if (b.Running && b.started) Send(b, "LateUpdate");
@@ -206,7 +206,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float k) => new Vector3(a.x * k, a.y * k, a.z * k);
-        public static Vector3 operator *(float k, Vector3 a) => a * k;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
@@ -261,7 +260,7 @@ namespace UnityEngine
     public static class Time
     {
         public static double realtimeSinceStartupAsDouble;
-        public static float time, deltaTime;
+        public static float deltaTime;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
