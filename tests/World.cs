@@ -37,13 +37,10 @@ public sealed class World : IDisposable
     public void Type(int index, string text) { Inputs[index].text = text; Inputs[index].onEndEdit.Invoke(text); }
     public string Shown => string.Join("\n", Gui.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
     public Character[] Mobs => UnityEngine.Object.FindObjectsOfType<Character>().Where(c => !(c is Player) && c.GetComponent<ZNetView>().GetZDO().GetBool("wl_lab")).ToArray();
-    /// <summary>A value of the panel's draft, read through Копировать JSON.</summary>
-    public float Draft(string key)
-    {
-        Click("Копировать JSON"); using JsonDocument json = JsonDocument.Parse(GUIUtility.systemCopyBuffer);
-        return json.RootElement.GetProperty("Parameters").EnumerateArray().Single(p => p.GetProperty("Key").GetString() == key).GetProperty("Value").GetSingle();
-    }
-    public string DraftPool() { Click("Копировать JSON"); using JsonDocument json = JsonDocument.Parse(GUIUtility.systemCopyBuffer); return json.RootElement.GetProperty("Creatures").GetString(); }
+    /// <summary>The panel's draft, read through Копировать JSON.</summary>
+    private JsonElement Copied() { Click("Копировать JSON"); return JsonDocument.Parse(GUIUtility.systemCopyBuffer).RootElement; }
+    public float Draft(string key) => Copied().GetProperty("Parameters").EnumerateArray().Single(p => p.GetProperty("Key").GetString() == key).GetProperty("Value").GetSingle();
+    public string DraftPool() => Copied().GetProperty("Creatures").GetString();
     public void Kill(Character c) { HitData hit = new HitData(); hit.m_damage.m_damage = 1e9f; c.Damage(hit); }
     public void Dispose()
     {
