@@ -79,9 +79,9 @@ bool Run(string[] words)
             break;
         case "goto":
             if (player == null) { Console.WriteLine("> нет локального игрока"); break; }
-            float x = Number(words[1]), z = Number(words[2].Split(' ')[0]);
+            string[] tail = words[2].Split(' ', StringSplitOptions.RemoveEmptyEntries); float x = Number(words[1]), z = Number(tail[0]);
             player.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0, z)), z);
-            if (words.Length > 2 && words[2].Split(' ').Length > 1) player.transform.rotation = Quaternion.AngleAxis(Number(words[2].Split(' ')[1]), Vector3.up);
+            if (tail.Length > 1) player.transform.rotation = Quaternion.AngleAxis(Number(tail[1]), Vector3.up);
             Console.WriteLine("> игрок в " + player.transform.position);
             break;
         case "mobs":

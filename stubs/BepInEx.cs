@@ -103,14 +103,15 @@ namespace BepInEx.Configuration
         public string Section, Key;
         public ConfigDescription Description;
         internal ConfigFile File;
-        public abstract object BoxedValue { get; set; }
-        internal string Serialized() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal abstract object Boxed { get; }
+        /// <summary>Sets the value, clamped to the acceptable range, without saving.</summary>
+        internal abstract void Load(object value);
+        internal string Serialized() => Convert.ToString(Boxed, CultureInfo.InvariantCulture);
         /// <summary>A text that does not parse leaves the value as it is.</summary>
         internal void Parse(string text)
         {
-            Type type = BoxedValue.GetType();
-            if (type == typeof(string)) BoxedValue = text;
-            else if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float number) && type == typeof(float)) BoxedValue = number;
+            if (Boxed is string) Load(text);
+            else if (Boxed is float && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float number)) Load(number);
         }
     }
 
@@ -118,12 +119,9 @@ namespace BepInEx.Configuration
     {
         private T value;
         /// <summary>Clamped to the acceptable range; saves the file when the file asks for it.</summary>
-        public T Value
-        {
-            get => value;
-            set { this.value = Description?.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value); if (File.SaveOnConfigSet) File.Save(); }
-        }
-        public override object BoxedValue { get => value; set => Value = (T)value; }
+        public T Value { get => value; set { Load(value); if (File.SaveOnConfigSet) File.Save(); } }
+        internal override object Boxed => value;
+        internal override void Load(object input) => value = (T)(Description?.AcceptableValues == null ? input : Description.AcceptableValues.Clamp(input));
     }
 
     public sealed class ConfigFile
@@ -144,9 +142,8 @@ namespace BepInEx.Configuration
             ConfigEntry<T> entry = (ConfigEntry<T>)entries.FirstOrDefault(e => e.Section == section && e.Key == key);
             if (entry != null) return entry;
             entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription, File = this };
-            bool save = SaveOnConfigSet; SaveOnConfigSet = false;
-            entry.Value = defaultValue; if (read.TryGetValue((section, key), out string text)) entry.Parse(text);
-            SaveOnConfigSet = save; entries.Add(entry); if (save) Save();
+            entry.Load(defaultValue); if (read.TryGetValue((section, key), out string text)) entry.Parse(text);
+            entries.Add(entry); if (SaveOnConfigSet) Save();
             return entry;
         }
         /// <summary>Re-reads the file into the bound entries.</summary>
@@ -159,9 +156,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
                 else if (!line.StartsWith("#") && equals > 0) read[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
-            bool save = SaveOnConfigSet; SaveOnConfigSet = false;
             foreach (ConfigEntryBase entry in entries) if (read.TryGetValue((entry.Section, entry.Key), out string text)) entry.Parse(text);
-            SaveOnConfigSet = save;
         }
         /// <summary>Writes every bound entry, section by section.</summary>
         public void Save()
