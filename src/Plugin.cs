@@ -65,8 +65,8 @@ namespace Evvevan.WaveLab
         private long revision, draftRevision;
         private readonly HashSet<ZRpc> bound = new HashSet<ZRpc>();
         /// <summary>
-        /// Time of the last request per client connection, used to drop requests that arrive less
-        /// than 0.25 s apart.
+        /// Time of the last action request per client connection, used to drop requests that
+        /// arrive less than 0.25 s after it.
         /// </summary>
         private readonly Dictionary<ZRpc, double> throttles = new Dictionary<ZRpc, double>();
         private double nextNet, nextConfig;
@@ -175,16 +175,18 @@ namespace Evvevan.WaveLab
             // Only accepts a request from a peer that is still current, with the same connection.
             // Packages over 20000 bytes are ignored.
             if (net?.IsServer() != true || net.GetPeer(peer.m_uid) != peer || peer.m_rpc != rpc || !peer.IsReady() || !rpc.IsConnected() || package.Size() > 20000) return;
-            // At most one request per connection every 0.25 s. Extra requests get no reply at all.
+            // At most one action per connection every 0.25 s; the client's own "sync" polls don't
+            // count. Extra requests get no reply at all.
             double last; if (throttles.TryGetValue(rpc, out last) && Now - last < 0.25) return;
-            throttles[rpc] = Now;
+            string action = null;
             try
             {
                 // Wire order is version, action, revision, payload. This must match Send.
                 if (package.ReadString() != Version) return;
-                string action = package.ReadString(); long expected = package.ReadLong(); string payload = package.ReadString();
+                action = package.ReadString(); long expected = package.ReadLong(); string payload = package.ReadString();
                 if (action != "sync")
                 {
+                    throttles[rpc] = Now;
                     // "sync" needs no rights. Every other action needs admin rights and the
                     // current revision, so two admins can't silently overwrite each other.
                     if (!IsAdmin(peer)) throw new InvalidOperationException("Нужны права администратора сервера.");
@@ -194,9 +196,9 @@ namespace Evvevan.WaveLab
                 }
             }
             catch (Exception exception) { notice = exception.Message; Logger.LogWarning("Rejected WaveLab request: " + exception.Message); }
-            // Always answers with a state reply after a rejection too, so the client's pending
-            // apply can finish.
-            SendState(peer, true);
+            // Always answers with a state, after a rejection too. Only the answer to an apply is
+            // marked as a reply, so only it can finish the client's pending apply.
+            SendState(peer, action == "apply");
         }
         private void Send(string action, string payload = "")
         {
@@ -281,7 +283,7 @@ namespace Evvevan.WaveLab
                 // wave.
                 case "next": if (clock.AtEnd(settings)) throw new InvalidOperationException("Достигнут предел волн; запустите новый тест."); if (!clock.Running) throw new InvalidOperationException("Сначала запустите тест."); ClearMobs(); clock.Pending = 0; clock.Paused = false; clock.Phase = "Передышка"; clock.Deadline = Now; notice = "Следующая волна запускается сейчас."; break;
                 case "stop": clock.Stop(); ClearMobs(); notice = "Тест остановлен, его живые мобы удалены без лута."; break;
-                case "clear": ClearMobs(); clock.Pending = 0; if (clock.Running) clock.Rest(Now, settings); notice = "Тестовые мобы удалены без лута."; break;
+                case "clear": ClearMobs(); clock.Pending = 0; if (clock.Running) { if (clock.AtEnd(settings)) clock.Stop(); else clock.Rest(Now, settings); } notice = "Тестовые мобы удалены без лута."; break;
                 case "reload":
                     // ReadConfig replaces settings before checking prefabs. A failed check puts
                     // the previous object back.

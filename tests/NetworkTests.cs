@@ -33,16 +33,13 @@ public class NetworkTests
         {
             ZPackage request = new ZPackage(); request.Write(version); request.Write(action); request.Write(revision); request.Write(payload); rpc.Invoke("WaveLab.Request.1", request);
         }
-        /// <summary>The last reply to a request: (admin, revision, settings, running, notice).</summary>
-        public (bool admin, long revision, string settings, bool running, string notice)? Reply()
+        /// <summary>The last state received: (admin, revision, settings, running, paused, notice, reply).</summary>
+        public (bool admin, long revision, string settings, bool running, bool paused, string notice, bool reply)? Last()
         {
-            foreach (ZPackage p in Enumerable.Reverse(States))
-            {
-                p.ReadString(); bool admin = p.ReadBool(); long revision = p.ReadLong(); string settings = p.ReadString(); bool running = p.ReadBool();
-                p.ReadBool(); p.ReadInt(); p.ReadInt(); p.ReadString(); p.ReadDouble(); p.ReadInt(); p.ReadInt(); string notice = p.ReadString();
-                if (p.ReadBool()) { States.Clear(); return (admin, revision, settings, running, notice); }
-            }
-            States.Clear(); return null;
+            ZPackage p = States.LastOrDefault(); States.Clear(); if (p == null) return null;
+            p.ReadString(); bool admin = p.ReadBool(); long revision = p.ReadLong(); string settings = p.ReadString(); bool running = p.ReadBool(), paused = p.ReadBool();
+            p.ReadInt(); p.ReadInt(); p.ReadString(); p.ReadDouble(); p.ReadInt(); p.ReadInt(); string notice = p.ReadString();
+            return (admin, revision, settings, running, paused, notice, p.ReadBool());
         }
     }
 
@@ -59,11 +56,11 @@ public class NetworkTests
         Assert.True(admin.States.Count >= 2);
         Settings next = new Settings { Pool = "Wolf:1:1" }; next["Preparation"] = 1;
         admin.Send("apply", 0, next.Encode()); admin.Pump(.3f);
-        var reply = admin.Reply().Value;
-        Assert.Equal((true, 1L, next.Encode(), false), (reply.admin, reply.revision, reply.settings, reply.running));
+        var reply = admin.Last().Value;
+        Assert.Equal((true, 1L, next.Encode(), false, true), (reply.admin, reply.revision, reply.settings, reply.running, reply.reply));
         Assert.Contains("Creatures = Wolf:1:1", File.ReadAllText(world.Cfg));
         admin.Send("start", 1); admin.Pump(3);
-        Assert.True(admin.Reply().Value.running);
+        Assert.True(admin.Last().Value.running);
         Assert.Equal(4, world.Mobs.Length);
         Assert.All(world.Mobs, m => Assert.InRange(new Vector3(m.transform.position.x - 20, 0, m.transform.position.z + 10).magnitude, 35, 65));
     }
@@ -74,20 +71,24 @@ public class NetworkTests
         int port = FreePort(); using World world = Server(port);
         Client admin = new Client(world, port, Admin, 42), guest = new Client(world, port, "76561198000000002", 43);
         guest.Send("start"); guest.Pump(.3f);
-        var reply = guest.Reply().Value;
+        var reply = guest.Last().Value;
         Assert.Equal((false, false, "Нужны права администратора сервера."), (reply.admin, reply.running, reply.notice));
         admin.Send("apply", 0, new Settings().Encode()); admin.Pump(.3f);
         admin.Send("apply", 0, new Settings().Encode()); admin.Pump(.3f);
-        reply = admin.Reply().Value;
+        reply = admin.Last().Value;
         Assert.Equal((1L, "Настройки уже изменены. Нажмите «Обновить», затем повторите."), (reply.revision, reply.notice));
-        admin.Send("start", 1, "", "0.0.9"); admin.Pump(.3f);
-        Assert.Null(admin.Reply());
+        admin.Send("start", 1, "", "0.0.9"); admin.Pump(1.1f);
+        Assert.False(admin.Last().Value.running);
+        // A poll just before an action neither holds it back nor answers as an apply's reply.
         admin.Send("sync", 1); admin.Send("start", 1); admin.Pump(.3f);
-        Assert.False(admin.Reply().Value.running);
+        reply = admin.Last().Value;
+        Assert.Equal((true, false), (reply.running, reply.reply));
+        admin.Send("pause", 1); admin.Send("pause", 1); admin.Pump(.3f);
+        Assert.True(admin.Last().Value.paused);
         System.DateTime stamp = File.GetLastWriteTimeUtc(world.Cfg);
         File.WriteAllText(world.Cfg, File.ReadAllText(world.Cfg).Replace("Gold = 0", "Gold = 2")); File.SetLastWriteTimeUtc(world.Cfg, stamp);
         admin.Send("reload", 1); admin.Pump(.3f);
-        reply = admin.Reply().Value;
+        reply = admin.Last().Value;
         Assert.Equal((2L, "Конфиг перечитан.", true), (reply.revision, reply.notice, reply.settings.Contains("\nGold=2\n")));
     }
 

@@ -73,18 +73,22 @@ public class SessionTests
     [Fact]
     public void SessionButtonsRefuseWhatTheyCannotDo()
     {
-        using World world = new World("[Ритм]\nPreparation = 1\nFinalWave = 1\n");
+        using World world = new World("[Ритм]\nPreparation = 1\nFinalWave = 2\n");
         world.Open();
         foreach (string button in new[] { "Следующая волна", "Пауза / продолжить" }) { world.Click(button); world.Step(.1f); Assert.Contains("Сначала запустите тест.", world.Shown); }
         world.Click("Старт"); world.Click("Следующая волна"); world.Step(.1f);
         Assert.Contains("Волна 1: запланировано", world.Shown);
-        world.Step(2); world.Click("Следующая волна"); world.Step(.1f);
+        world.Step(2); world.Click("Стоп + очистка"); world.Step(.1f);
+        Assert.Empty(world.Mobs);
+        Assert.Contains("Остановлен", world.Shown);
+        world.Click("Старт"); world.Step(2); world.Click("Очистить мобов"); world.Step(.1f);
+        Assert.Empty(world.Mobs);
+        Assert.Contains("Передышка · волна 1", world.Shown);
+        world.Click("Следующая волна"); world.Step(2); world.Click("Следующая волна"); world.Step(.1f);
         Assert.Contains("Достигнут предел волн; запустите новый тест.", world.Shown);
         world.Click("Очистить мобов"); world.Step(.1f);
         Assert.Empty(world.Mobs);
-        Assert.Contains("Передышка", world.Shown);
-        world.Click("Стоп + очистка"); world.Step(.1f);
-        Assert.Contains("Остановлен", world.Shown);
+        Assert.Contains("Остановлен · волна 2", world.Shown);
         world.Kill(Player.m_localPlayer); world.Click("Старт"); world.Step(.1f);
         Assert.Contains("Администратор должен находиться живым в мире.", world.Shown);
     }
