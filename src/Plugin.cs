@@ -115,7 +115,7 @@ namespace Evvevan.WaveLab
             // like an outside edit to ReloadChangedConfig.
             fileStamp = File.GetLastWriteTimeUtc(Config.ConfigFilePath); lastApplied = settings.Encode(); draft = settings.Copy();
             (harmony = new Harmony(Id)).PatchAll();
-            Logger.LogInfo("WaveLab 0.1.3: standalone, no auto-start; Tab inventory for settings. Config: " + Config.ConfigFilePath);
+            Logger.LogInfo("WaveLab " + Version + ": standalone, no auto-start; Tab inventory for settings. Config: " + Config.ConfigFilePath);
         }
         private void OnDestroy() { if (net?.IsServer() == true) ClearMobs(); CloseUi(); harmony?.UnpatchAll(Id); Instance = null; }
         /// <summary>
