@@ -144,7 +144,7 @@ namespace Evvevan.WaveLab
                 // local player to authorize.
                 authorized = !net.IsDedicated();
                 foreach (ZNetPeer peer in net.GetPeers().Where(p => !p.m_server && p.IsReady() && p.m_rpc.IsConnected()))
-                    if (bound.Add(peer.m_rpc)) { ZNetPeer saved = peer; peer.m_rpc.Register<ZPackage>(Request, (rpc, package) => Receive(saved, rpc, package)); }
+                    if (bound.Add(peer.m_rpc)) peer.m_rpc.Register<ZPackage>(Request, (rpc, package) => Receive(peer, rpc, package));
                 // Dropped connections are removed so the set and the throttle map don't grow
                 // across reconnects.
                 foreach (ZRpc rpc in bound.Where(r => !r.IsConnected()).ToArray()) { bound.Remove(rpc); throttles.Remove(rpc); }
@@ -598,7 +598,7 @@ namespace Evvevan.WaveLab
             Label("WAVELAB · НАСТРОЙЩИК ВОЛН", window, 22, 17, 1020, 37, 26).color = new Color(1f, .8f, .35f);
             string[] names = { "Старт", "Пауза / продолжить", "Следующая волна", "Очистить мобов", "Стоп + очистка" }; string[] actions = { "start", "pause", "next", "clear", "stop" };
             for (int i = 0; i < names.Length; i++) { int target = i; Button(names[i], window, 22 + i * 207, 67, 197, () => Send(actions[target])); }
-            int tab = 0; foreach (string group in Settings.Knobs.Select(k => k.Group).Distinct().Concat(new[] { "Состав", "Пресеты" })) { string value = group; Button(group, window, 22, 126 + tab * 43, 175, () => { selectedGroup = value; BuildPage(); }); tab++; }
+            int tab = 0; foreach (string group in Settings.Knobs.Select(k => k.Group).Distinct().Concat(new[] { "Состав", "Пресеты" })) { Button(group, window, 22, 126 + tab * 43, 175, () => { selectedGroup = group; BuildPage(); }); tab++; }
             page = Rect("Page", window, 215, 120, 860, 600);
             info = Label("", window, 22, 724, 1050, 93, 15);
             Button("Применить на сервере", window, 22, 827, 245, () => { try { draft.Validate(); awaitingApply = true; Send("apply", draft.Encode()); } catch (Exception exception) { notice = exception.Message; } });
@@ -612,7 +612,7 @@ namespace Evvevan.WaveLab
         {
             // Children are hidden right away, because Destroy only takes effect at the end of the
             // frame.
-            if (page == null || draft == null) return; for (int i = page.childCount - 1; i >= 0; i--) { Component old = (Component)page.GetChild(i); old.gameObject.SetActive(false); UnityEngine.Object.Destroy(old.gameObject); }
+            if (page == null || draft == null) return; for (int i = page.childCount - 1; i >= 0; i--) { Component old = page.GetChild(i); old.gameObject.SetActive(false); UnityEngine.Object.Destroy(old.gameObject); }
             Label(selectedGroup, page, 0, 0, 850, 30, 22).color = new Color(1f, .8f, .35f);
             if (selectedGroup == "Состав")
             {
@@ -637,7 +637,7 @@ namespace Evvevan.WaveLab
             int row = 0;
             foreach (Knob knob in Settings.Knobs.Where(k => k.Group == selectedGroup))
             {
-                Knob saved = knob; float y = row++ * 100; Image rowImage = Rect("Setting", content, 0, y, 805, 96).gameObject.AddComponent<Image>(); rowImage.color = new Color(.16f, .11f, .065f, .85f); rowImage.raycastTarget = false;
+                float y = row++ * 100; Image rowImage = Rect("Setting", content, 0, y, 805, 96).gameObject.AddComponent<Image>(); rowImage.color = new Color(.16f, .11f, .065f, .85f); rowImage.raycastTarget = false;
                 Label(knob.Name, content, 10, y + 3, 640, 26, 19); Label(knob.Help, content, 10, y + 28, 785, 43, 15).color = new Color(.87f, .8f, .66f);
                 RectTransform track = Rect("Slider", content, 10, y + 76, 620, 14); track.gameObject.AddComponent<Image>().color = new Color(.22f, .15f, .07f);
                 RectTransform fill = Rect("Fill", track, 0, 0, 630, 14); fill.anchorMin = Vector2.zero; fill.anchorMax = Vector2.one; fill.offsetMin = fill.offsetMax = Vector2.zero;
@@ -651,12 +651,12 @@ namespace Evvevan.WaveLab
                     // Typed values are accepted in the range only, with a comma read as a decimal
                     // point. They are then rounded to Step. Anything else brings back the draft
                     // value.
-                    if (float.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed) && !float.IsNaN(parsed) && !float.IsInfinity(parsed) && parsed >= saved.Min && parsed <= saved.Max)
-                    { parsed = Mathf.Clamp(Mathf.Round(parsed / saved.Step) * saved.Step, saved.Min, saved.Max); draft[saved.Key] = parsed; slider.SetValueWithoutNotify(parsed); field.SetTextWithoutNotify(parsed.ToString("0.###", CultureInfo.InvariantCulture)); }
-                    else { notice = "Значение вне диапазона: " + saved.Name; field.SetTextWithoutNotify(draft[saved.Key].ToString(CultureInfo.InvariantCulture)); }
+                    if (float.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed) && !float.IsNaN(parsed) && !float.IsInfinity(parsed) && parsed >= knob.Min && parsed <= knob.Max)
+                    { parsed = Mathf.Clamp(Mathf.Round(parsed / knob.Step) * knob.Step, knob.Min, knob.Max); draft[knob.Key] = parsed; slider.SetValueWithoutNotify(parsed); field.SetTextWithoutNotify(parsed.ToString("0.###", CultureInfo.InvariantCulture)); }
+                    else { notice = "Значение вне диапазона: " + knob.Name; field.SetTextWithoutNotify(draft[knob.Key].ToString(CultureInfo.InvariantCulture)); }
                 });
                 // Slider values snap to Step. Example: step 0.5 turns 2.3 into 2.5.
-                slider.onValueChanged.AddListener(value => { value = Mathf.Clamp(Mathf.Round(value / saved.Step) * saved.Step, saved.Min, saved.Max); draft[saved.Key] = value; field.SetTextWithoutNotify(value.ToString("0.###", CultureInfo.InvariantCulture)); });
+                slider.onValueChanged.AddListener(value => { value = Mathf.Clamp(Mathf.Round(value / knob.Step) * knob.Step, knob.Min, knob.Max); draft[knob.Key] = value; field.SetTextWithoutNotify(value.ToString("0.###", CultureInfo.InvariantCulture)); });
             }
         }
         private void UpdateUiStatus()
