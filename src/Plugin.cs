@@ -1,14 +1,12 @@
-using System.Linq;
-
 // Friendly standalone reimplementation of the battle lab. Requires no Foundation.
 namespace Evvevan.WaveLab
 {
     using System;
-    using System.Collections;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Globalization;
     using System.IO;
+    using System.Linq;
     using BepInEx;
     using BepInEx.Bootstrap;
     using BepInEx.Configuration;
