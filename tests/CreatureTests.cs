@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
@@ -10,7 +9,7 @@ namespace WaveLab.Tests;
 /// <summary>Jobs 9 to 11, 13 and 14: lab creatures and their loot, native raids, the cfg on disk, Foundation, leftovers.</summary>
 public class CreatureTests
 {
-    private static GameObject Place(World world, string prefab, params (string flag, object value)[] flags)
+    private static GameObject Place(string prefab, params (string flag, object value)[] flags)
     {
         GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(30, 40, 30), Quaternion.identity); ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
         foreach ((string flag, object value) in flags) if (value is bool b) zdo.Set(flag, b); else if (value is int i) zdo.Set(flag, i); else zdo.Set(flag, (float)value);
@@ -39,7 +38,7 @@ public class CreatureTests
     public void LootFollowsTheLabFlags()
     {
         using World world = new World();
-        string Loot(params (string, object)[] flags) => string.Join(",", Place(world, "Wolf", flags).GetComponent<CharacterDrop>().GenerateDropList().Select(d => d.Key.name + (d.Key.name == "Coins" ? "x" + d.Value : "")));
+        string Loot(params (string, object)[] flags) => string.Join(",", Place("Wolf", flags).GetComponent<CharacterDrop>().GenerateDropList().Select(d => d.Key.name + (d.Key.name == "Coins" ? "x" + d.Value : "")));
         Assert.Equal("WolfPelt", Loot());
         Assert.Equal("Coinsx5000", Loot(("wl_lab", true), ("wl_gold", 6000)));
         Assert.Equal("", Loot(("wl_lab", true), ("wl_gold", 0)));
@@ -51,10 +50,10 @@ public class CreatureTests
     public void InstantLootDropsAtDeathAndOtherwiseWhenTheBodyGoes()
     {
         using World world = new World();
-        world.Kill(Place(world, "Wolf", ("wl_lab", true), ("wl_gold", 5), ("wl_instant", true)).GetComponent<Character>());
+        world.Kill(Place("Wolf", ("wl_lab", true), ("wl_gold", 5), ("wl_instant", true)).GetComponent<Character>());
         Assert.Contains("drop Coins x5", world.Log.ToString());
         world.Log.GetStringBuilder().Clear();
-        world.Kill(Place(world, "Wolf", ("wl_lab", true), ("wl_gold", 5)).GetComponent<Character>()); world.Step(2.5f);
+        world.Kill(Place("Wolf", ("wl_lab", true), ("wl_gold", 5)).GetComponent<Character>()); world.Step(2.5f);
         Assert.DoesNotContain("drop", world.Log.ToString());
         world.Step(1);
         Assert.Contains("drop Coins x5", world.Log.ToString());
@@ -64,7 +63,7 @@ public class CreatureTests
     public void SpeedAndDamageFactorsAreClampedAndSpeedIsRebuiltFromThePrefab()
     {
         using World world = new World();
-        Character fast = Place(world, "Wolf", ("wl_lab", true), ("wl_speed", 10f), ("wl_damage", 1000f)).GetComponent<Character>(), slow = Place(world, "Wolf", ("wl_lab", true), ("wl_speed", .1f)).GetComponent<Character>();
+        Character fast = Place("Wolf", ("wl_lab", true), ("wl_speed", 10f), ("wl_damage", 1000f)).GetComponent<Character>(), slow = Place("Wolf", ("wl_lab", true), ("wl_speed", .1f)).GetComponent<Character>();
         fast.m_runSpeed = 1; world.Step(.2f);
         Assert.Equal((24f, 2f), (fast.m_runSpeed, slow.m_runSpeed));
         fast.Attack(Player.m_localPlayer);
@@ -112,7 +111,7 @@ public class CreatureTests
     public void LabCreaturesLeftInTheWorldAreRemovedAndNoTestResumes()
     {
         GameObject left = null, wild = null;
-        using World world = new World(before: () => { left = Place(null, "Wolf", ("wl_lab", true)); wild = Place(null, "Wolf"); });
+        using World world = new World(before: () => { left = Place("Wolf", ("wl_lab", true)); wild = Place("Wolf"); });
         world.Step(.1f);
         Assert.Null(ZNetScene.instance.FindInstance(left.GetComponent<ZNetView>().GetZDO().m_uid));
         Assert.NotNull(ZNetScene.instance.FindInstance(wild.GetComponent<ZNetView>().GetZDO().m_uid));
