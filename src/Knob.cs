@@ -8,12 +8,12 @@ public sealed class Knob
 { 
     public readonly string Key, Group, Name, Help; 
     public readonly float Default, Min, Max, Step; 
-    public Knob(string group, string key, string name, float value, float min, float max, float step, string help) 
+    public Knob(string group, string key, string name, float defaultValue, float min, float max, float step, string help) 
     { 
         Group = group; 
         Key = key;
         Name=name;
-        Default=value;
+        Default=defaultValue;
         Min=min;
         Max=max;
         Step=step;

@@ -9,21 +9,21 @@ namespace Evvevan.WaveLab
     {
         private void Start()
         {
-            Character c = GetComponent<Character>();
-            ZDO d = GetComponent<ZNetView>()?.GetZDO();
-            if (c == null || d == null || !d.GetBool("wl_lab", false)) return;
-            Character source = ZNetScene.instance.GetPrefab(d.GetPrefab())?.GetComponent<Character>();
+            Character character = GetComponent<Character>();
+            ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
+            if (character == null || zdo == null || !zdo.GetBool("wl_lab", false)) return;
+            Character source = ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.GetComponent<Character>();
             if (source == null) return;
-            if (d.GetBool("wl_unified", false)) c.m_faction = Character.Faction.ForestMonsters;
+            if (zdo.GetBool("wl_unified", false)) character.m_faction = Character.Faction.ForestMonsters;
             // The factor is clamped to 0.25..3, so a stored 10 yields 3 and a creature with base
             // run speed 7 runs at 21.
-            float k = Mathf.Clamp(d.GetFloat("wl_speed", 1f), 0.25f, 3f);
+            float factor = Mathf.Clamp(zdo.GetFloat("wl_speed", 1f), 0.25f, 3f);
             // Speeds are rebuilt from the prefab's values, never from the current ones, so running
             // Start again does not compound the factor.
-            c.m_speed = source.m_speed * k;
-            c.m_walkSpeed = source.m_walkSpeed * k;
-            c.m_runSpeed = source.m_runSpeed * k;
-            c.m_swimSpeed = source.m_swimSpeed * k;
+            character.m_speed = source.m_speed * factor;
+            character.m_walkSpeed = source.m_walkSpeed * factor;
+            character.m_runSpeed = source.m_runSpeed * factor;
+            character.m_swimSpeed = source.m_swimSpeed * factor;
         }
     }
 
@@ -44,9 +44,9 @@ namespace Evvevan.WaveLab
     {
         private static void Postfix(Character ___m_character, ref HitData __1)
         {
-            ZDO d = ___m_character?.GetComponent<ZNetView>()?.GetZDO();
-            if (d?.GetBool("wl_lab", false) == true && __1 != null)
-                __1.m_damage.Modify(Mathf.Clamp(d.GetFloat("wl_damage", 1f), 0f, 100f));
+            ZDO zdo = ___m_character?.GetComponent<ZNetView>()?.GetZDO();
+            if (zdo?.GetBool("wl_lab", false) == true && __1 != null)
+                __1.m_damage.Modify(Mathf.Clamp(zdo.GetFloat("wl_damage", 1f), 0f, 100f));
         }
     }
 
@@ -55,21 +55,21 @@ namespace Evvevan.WaveLab
     {
         private static bool Prefix(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result)
         {
-            ZDO d = __instance.GetComponent<ZNetView>()?.GetZDO();
+            ZDO zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
             // Runs the game's own drop list only when the vanilla flag is set and suppression is
             // off; otherwise it starts from an empty list, so the coin reward alone remains.
-            if (d?.GetBool("wl_lab", false) != true || (d.GetBool("wl_vanilla", false) && !d.GetBool("wl_suppress", false))) return true;
+            if (zdo?.GetBool("wl_lab", false) != true || (zdo.GetBool("wl_vanilla", false) && !zdo.GetBool("wl_suppress", false))) return true;
             __result = new List<KeyValuePair<GameObject, int>>();
             return false;
         }
 
         private static void Postfix(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result)
         {
-            ZDO d = __instance.GetComponent<ZNetView>()?.GetZDO();
+            ZDO zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
             // Suppression wins over the coin reward too; the coin count is capped at 5000 and zero
             // or negative adds nothing.
-            if (d?.GetBool("wl_lab", false) != true || d.GetBool("wl_suppress", false)) return;
-            int gold = d.GetInt("wl_gold", 0);
+            if (zdo?.GetBool("wl_lab", false) != true || zdo.GetBool("wl_suppress", false)) return;
+            int gold = zdo.GetInt("wl_gold", 0);
             GameObject coin = ObjectDB.instance?.GetItemPrefab("Coins");
             if (gold > 0 && coin != null) __result.Add(new KeyValuePair<GameObject, int>(coin, Math.Min(5000, gold)));
         }
@@ -86,10 +86,10 @@ namespace Evvevan.WaveLab
     {
         private static void Prefix(Ragdoll __instance, CharacterDrop __4)
         {
-            ZDO d = __4?.GetComponent<ZNetView>()?.GetZDO();
+            ZDO zdo = __4?.GetComponent<ZNetView>()?.GetZDO();
             // Turning off the ragdoll's item drop here leaves the drops to be spawned without
             // waiting for the ragdoll.
-            if (d?.GetBool("wl_lab", false) == true && d.GetBool("wl_instant", false)) __instance.m_dropItems = false;
+            if (zdo?.GetBool("wl_lab", false) == true && zdo.GetBool("wl_instant", false)) __instance.m_dropItems = false;
         }
     }
 }

@@ -23,9 +23,9 @@ public sealed class Settings
     { 
         // Pool is a string and knob values are floats, so the copy shares no mutable state with
         // the source.
-        Settings c=new(){Pool=Pool};
-        foreach(Knob k in Knobs) c[k.Key]=this[k.Key];
-        return c;
+        Settings copy=new(){Pool=Pool};
+        foreach(Knob k in Knobs) copy[k.Key]=this[k.Key];
+        return copy;
     } 
     public void Validate()
     { 
