@@ -237,24 +237,24 @@ namespace Evvevan.WaveLab
             try
             {
                 if (package.ReadString() != Version) return;
-                bool admin = package.ReadBool(); long changedRevision = package.ReadLong(); Settings incoming = Settings.Decode(package.ReadString());
+                bool admin = package.ReadBool(); long incomingRevision = package.ReadLong(); Settings incoming = Settings.Decode(package.ReadString());
                 bool running = package.ReadBool(), paused = package.ReadBool(); int wave = package.ReadInt(), pending = package.ReadInt();
-                string phase = package.ReadString(); double deadline = package.ReadDouble(); int alive = package.ReadInt(), lost = package.ReadInt();
+                string phase = package.ReadString(); double deadline = package.ReadDouble(); int alive = package.ReadInt(), skippedCount = package.ReadInt();
                 string message = package.ReadString(); bool reply = package.ReadBool();
                 // The whole snapshot is dropped if any value is out of range, so no field is
                 // half-applied.
-                if (changedRevision < 0 || wave < 0 || wave > 10000 || pending < 0 || pending > 120 || alive < 0 || alive > 160 || lost < 0 ||
+                if (incomingRevision < 0 || wave < 0 || wave > 10000 || pending < 0 || pending > 120 || alive < 0 || alive > 160 || skippedCount < 0 ||
                     phase.Length > 80 || message.Length > 400 || double.IsNaN(deadline) || double.IsInfinity(deadline) || deadline < 0 || deadline > 1800) return;
-                bool changed = changedRevision != revision;
-                bool permissions = authorized != admin;
-                revision = changedRevision; authorized = admin; settings = incoming; clock.Running = running; clock.Paused = paused; clock.Wave = wave;
-                clock.Pending = pending; clock.Phase = phase; shownDeadline = Now + deadline; shownAlive = alive; shownSkipped = lost; notice = message;
+                bool changed = incomingRevision != revision;
+                bool rightsChanged = authorized != admin;
+                revision = incomingRevision; authorized = admin; settings = incoming; clock.Running = running; clock.Paused = paused; clock.Wave = wave;
+                clock.Pending = pending; clock.Phase = phase; shownDeadline = Now + deadline; shownAlive = alive; shownSkipped = skippedCount; notice = message;
                 // While the panel is closed, the draft just follows the server. While it is open,
                 // the draft is only replaced after a reply to an apply that changed the revision,
                 // or after a change in admin rights, so edits in progress are kept.
                 if (!uiOpen) { draft = settings.Copy(); draftRevision = revision; }
                 else if (awaitingApply && reply) { awaitingApply = false; if (changed) { draft = settings.Copy(); draftRevision = revision; } BuildPage(); }
-                else if (permissions) { draft = settings.Copy(); draftRevision = revision; BuildPage(); }
+                else if (rightsChanged) { draft = settings.Copy(); draftRevision = revision; BuildPage(); }
             }
             catch { notice = "Сервер прислал несовместимые данные WaveLab."; }
         }
